@@ -1,4 +1,5 @@
 using System;
+using System.Xml;
 
 namespace RollerNetwork
 {
@@ -51,11 +52,22 @@ namespace RollerNetwork
 		/// A <see cref="Player"/> to identify who sent the message.
 		/// </param>
 		/// <returns>
-		/// Always <c>null</c>.
+		/// A <see cref="System.String"/> holding the message element of roller.xsd as XML text.
 		/// </returns>
 		public static string CreateMessage( MessageType type, string id, Player player )
 		{
-			return null;
+			XmlDocument doc = new XmlDocument();
+			XmlElement message = doc.CreateElement( "message", "http://www.schemas.example/d20roller" );
+			message.SetAttribute( "type", type.ToString() );
+			message.SetAttribute( "id", id );
+			
+			if( player != null )
+			{
+				message.SetAttribute( "player", player.Name );
+				message.SetAttribute( "client", player.ClientNumber.ToString() );
+			}
+			
+			return message.OuterXml;
 		}
 
 		/// <summary>
@@ -68,11 +80,11 @@ namespace RollerNetwork
 		/// A <see cref="System.String"/> Used to create the roll Id.
 		/// </param>
 		/// <returns>
-		/// Always <c>null</c>.
+		/// A <see cref="System.String"/> holding the message element of roller.xsd as XML text.
 		/// </returns>
 		public static string CreateMessage(MessageType type, string id )
 		{
-			return null;
+			return CreateMessage( type, id, null );
 		}
 	}
 }
