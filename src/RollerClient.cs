@@ -114,13 +114,19 @@ namespace RollerNetwork
 			try
 			{
 				int bytes = st.Worker.EndReceive(result);
+				if( bytes == 0 )
+				{
+					// The server has closed its end of the connection.
+					connected = false;
+					return;
+				}
 				char[] charBuffer = new char[bytes + 1];
 				
 				// Each read is decoded on its own, with a new decoder. A multi-byte UTF-8
 				// character split across two reads is not joined.
 				Decoder decoder = Encoding.UTF8.GetDecoder();
-				decoder.GetChars( st.Buffer, 0, bytes, charBuffer, 0);
-				string msg = new string(charBuffer);
+				int chars = decoder.GetChars( st.Buffer, 0, bytes, charBuffer, 0);
+				string msg = new string( charBuffer, 0, chars );
 				
 				// The next receive is started before the handler runs. Message can therefore fire
 				// again on another thread while a handler is still busy.

@@ -91,11 +91,11 @@ namespace RollerNetwork
 		/// </summary>
 		public void Stop()
 		{
+			started = false;
 			foreach( Socket client in clientSocketList )
 			{
 				if( client != null )
 				{
-					started = false;
 					client.Close();
 				}
 			}
@@ -114,12 +114,12 @@ namespace RollerNetwork
 			try
 			{
 				Socket worker = mainSocket.EndAccept( result );
-				// The count is increased before it is read as the client number, so the first
-				// client gets 1.
 				Interlocked.Increment( ref clientCount );
 				clientSocketList.Add( worker );
 				
-				SocketState state = new SocketState( worker, this.clientCount );
+				// The client number is the new socket's place in the list plus one, so the first
+				// client gets 1 and a number is never given again.
+				SocketState state = new SocketState( worker, clientSocketList.Count );
 								
 				worker.BeginReceive( state.Buffer, 0, state.Buffer.Length, SocketFlags.None,
 				                    new AsyncCallback(WorkerAsyncCallback), state );
@@ -127,14 +127,14 @@ namespace RollerNetwork
 				// The next accept is issued only after this client is fully set up. Accept
 				// callbacks therefore run one at a time, and list additions never overlap.
 				mainSocket.BeginAccept( new AsyncCallback(ServerAsyncCallback), null);
+				
+				OnConnect( state.ClientNumber );
 			}
 			catch (ObjectDisposedException)
 			{
 				// After Stop closes the listener, the pending accept ends here.
 				Debugger.Log( 0, "1", "Socket has been closed");
 			}
-			
-			OnConnect( clientCount );
 		}
 
 		/// <summary>
@@ -148,17 +148,23 @@ namespace RollerNetwork
 			try
 			{
 				int bytes = st.Worker.EndReceive( result );
+				if( bytes == 0 )
+				{
+					// The client has closed its end of the connection.
+					OnDisconnect( st.ClientNumber );
+					return;
+				}
 				char[] charBuffer = new char[bytes + 1];
 			
 				Decoder decoder = Encoding.UTF8.GetDecoder();
-				decoder.GetChars( st.Buffer, 0, bytes, charBuffer, 0);
+				int chars = decoder.GetChars( st.Buffer, 0, bytes, charBuffer, 0);
 				
 				// The next receive is started before Message is raised. Handlers may run at the
 				// same time for different clients, on thread pool threads.
 				st.Worker.BeginReceive( st.Buffer, 0, st.Buffer.Length, SocketFlags.None,
 				                       new AsyncCallback(WorkerAsyncCallback), st );
 				
-				OnMessage( new string(charBuffer), st.ClientNumber );
+				OnMessage( new string( charBuffer, 0, chars ), st.ClientNumber );
 			}
 			catch (SocketException ex)
 			{
@@ -183,9 +189,8 @@ namespace RollerNetwork
 		/// </param>
 		public void Send( int client, string message )
 		{
-			// Sends encode as ASCII, so any non-ASCII character goes out as '?'. Receives decode
-			// as UTF-8.
-			byte[] byData = System.Text.Encoding.ASCII.GetBytes(message);
+			// Sends encode as UTF-8, as receives decode.
+			byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
 			
 			try
 			{
@@ -214,7 +219,7 @@ namespace RollerNetwork
 		/// </param>
 		public void Send( string message )
 		{
-			byte[] byData = System.Text.Encoding.ASCII.GetBytes(message);
+			byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
 
 			foreach(Socket client in clientSocketList)
 			{
