@@ -109,7 +109,7 @@ namespace RollerNetwork.Tests
 
 			string extra;
 			Assert.False( events.TryTake( out extra, 200 ), "unexpected server event: " + extra );
-			Assert.Equal( 0, first.Count );
+			Assert.Empty( first );
 			Assert.Equal( 1, server.Clients );
 			server.Stop();
 		}
