@@ -221,8 +221,10 @@ namespace RollerNetwork
 		{
 			byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
 
-			foreach(Socket client in clientSocketList)
+			// Slots are read by index, as OnDisconnect may null one while the sends go on.
+			for( int i = 0; i < clientSocketList.Count; i++ )
 			{
+				Socket client = clientSocketList[i];
 				try
 				{
 					if( client != null && client.Connected )
@@ -234,8 +236,8 @@ namespace RollerNetwork
 				{
 					if( ex.ErrorCode == 10054 )
 					{
-						// The client number is recovered from the socket's list position plus one.
-						OnDisconnect( clientSocketList.IndexOf( client ) + 1 );
+						// The client number is the socket's list position plus one.
+						OnDisconnect( i + 1 );
 					}
 				}
 			}
@@ -277,9 +279,19 @@ namespace RollerNetwork
 		/// </param>
 		public virtual void OnDisconnect( int client )
 		{
+			// A send and the pending receive can both see the same client go, so only the first
+			// of them empties its slot and goes on.
+			lock( clientSocketList )
+			{
+				if( clientSocketList[client - 1] == null )
+				{
+					return;
+				}
+				clientSocketList[client - 1] = null;
+			}
+			
 			// Clients counts live connections, so every disconnect decreases it.
 			Interlocked.Decrement( ref clientCount );
-			clientSocketList[client - 1] = null;
 			
 			if( Disconnect != null )
 			{

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using RollerNetwork;
 
@@ -81,6 +82,39 @@ namespace RollerNetwork.Tests
 			Assert.Equal( "to all ü", Next( first ) );
 			Assert.Equal( "to all ü", Next( second ) );
 
+			server.Stop();
+		}
+
+		[Fact]
+		public void SendToAllGoesOnWhenAClientLeavesDuringIt()
+		{
+			BlockingCollection<string> events = new BlockingCollection<string>();
+			RollerServer server = StartServer( 47317, events );
+			TcpClient slow = new TcpClient();
+			slow.ReceiveBufferSize = 4096;
+			slow.ReceiveTimeout = Wait;
+			slow.Connect( "127.0.0.1", 47317 );
+			Assert.Equal( "Connect 1", Next( events ) );
+			RollerClient leaving = ConnectClient( 47317, new BlockingCollection<string>() );
+			Assert.Equal( "Connect 2", Next( events ) );
+
+			// The send to client 1 blocks until it reads, and client 2 leaves meanwhile.
+			string message = new string( 'x', 8 << 20 );
+			Task send = Task.Run( () => server.Send( message ) );
+			Assert.True( SpinWait.SpinUntil( () => slow.Available > 0, Wait ) );
+			leaving.Disconnect();
+			Assert.Equal( "Disconnect 2", Next( events ) );
+
+			byte[] buffer = new byte[65536];
+			int total = 0, read;
+			while( total < message.Length && ( read = slow.GetStream().Read( buffer, 0, buffer.Length ) ) > 0 )
+			{
+				total += read;
+			}
+			Assert.Equal( message.Length, total );
+			Assert.True( send.Wait( Wait ) );
+
+			slow.Close();
 			server.Stop();
 		}
 
