@@ -136,9 +136,8 @@ namespace RollerNetwork
 			}
 			catch (SocketException e)
 			{
-				// 10054 is "connection reset by peer". Any other socket error ends the loop and
-				// leaves Connected unchanged.
-				if (e.ErrorCode == 10054)
+				// Any socket error other than a reset ends the loop and leaves Connected unchanged.
+				if (e.SocketErrorCode == SocketError.ConnectionReset)
 				{
 					connected = false;
 					Debugger.Log(1, "Socket", "Connection Reset" );

@@ -168,7 +168,7 @@ namespace RollerNetwork
 			}
 			catch (SocketException ex)
 			{
-				if (ex.ErrorCode == 10054)
+				if (ex.SocketErrorCode == SocketError.ConnectionReset)
 				{
 					// Only a connection reset reports a disconnect. Other socket errors end this
 					// client's loop silently.
@@ -204,7 +204,7 @@ namespace RollerNetwork
 			}
 			catch( SocketException ex )
 			{
-				if( ex.ErrorCode == 10054 )
+				if( ex.SocketErrorCode == SocketError.ConnectionReset )
 				{
 					OnDisconnect( client );
 				}
@@ -234,7 +234,7 @@ namespace RollerNetwork
 				}
 				catch(SocketException ex)
 				{
-					if( ex.ErrorCode == 10054 )
+					if( ex.SocketErrorCode == SocketError.ConnectionReset )
 					{
 						// The client number is the socket's list position plus one.
 						OnDisconnect( i + 1 );
